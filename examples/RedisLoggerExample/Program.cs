@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
-using System.Threading;
 
 using VALNEVIK.RedisLogger.Batched;
 using VALNEVIK.RedisLogger.Redis;
@@ -41,9 +40,6 @@ namespace RedisLoggerExample
                 {
                     batchLogger.Log(new ExampleEvent { Message = message });
                 }
-
-                // Events still queued at Dispose are dropped, so give the queue a moment to drain.
-                Thread.Sleep(500);
 
                 Console.WriteLine("Logged {0} event(s) to the Redis list '{1}'.", batchLogger.IsEnabled ? messages.Length + 1 : 0, listId);
             }

@@ -73,7 +73,7 @@ namespace VALNEVIK.RedisLogger.Batched
                 // 1. Cancellation token for long-running queue processing task.
                 this._cancellationTokenSource = new CancellationTokenSource();
                 // The same token is passed to the task and captured by the loop so one Cancel
-                // stops both scheduling and processing.
+                // stops scheduling, and processing once the queue is drained.
                 var ct = _cancellationTokenSource.Token;
 
                 // 2. Define the task that will process the queue.
@@ -104,7 +104,9 @@ namespace VALNEVIK.RedisLogger.Batched
         /// </param>
         private void ProcessQueue(CancellationToken ct)
         {
-            while (!ct.IsCancellationRequested)
+            // After cancellation the loop goes on until the queue is drained, unless a batch
+            // size below one would never drain it.
+            while (!ct.IsCancellationRequested || (!this._eventQueue.IsEmpty && this._queueSize > 0))
             {
                 // The inner loop polls every batch period while the queue is empty; cancellation
                 // is only noticed between sleeps, so shutdown can lag by up to one batch period.
@@ -113,10 +115,6 @@ namespace VALNEVIK.RedisLogger.Batched
                     // Don't busy-wait when the queue is empty, you'll be using too much CPU.
                     Thread.Sleep(this._batchPeriod);
                 }
-
-                // Throws OperationCanceledException to end the task as cancelled rather than
-                // sending a batch after cancellation was requested.
-                ct.ThrowIfCancellationRequested();
 
                 try
                 {
@@ -145,7 +143,7 @@ namespace VALNEVIK.RedisLogger.Batched
                                                 }
 
                                                 return batch;
-                                            }, ct)
+                                            })
                                         .ContinueWith(t =>
                                             {
                                                 var batch = t.Result;
@@ -156,22 +154,22 @@ namespace VALNEVIK.RedisLogger.Batched
                                                     _redisLogger.Log(batch);
                                                 }
 
-                                            }, ct);
+                                            });
                     
                     // Wait for the task to complete and loop for the next batch.
-                    resultTask.Wait(ct);
+                    resultTask.Wait();
 
                 }
                 catch (AggregateException e)
                 {
-                    // Only AggregateException is caught here; an OperationCanceledException from
-                    // the wait propagates and ends the processing loop.
+                    // The wait takes no token, so a dequeued batch is always sent before the loop
+                    // checks for cancellation.
                     Trace.TraceWarning("Error in ProcessQueue().\n{0}", e);
                 }
             }
             
-            // Reached when the outer loop exits on cancellation, so the task always ends in the
-            // cancelled state on a normal shutdown.
+            // Reached when the outer loop exits on cancellation with the queue drained, so the task
+            // always ends in the cancelled state on a normal shutdown.
             ct.ThrowIfCancellationRequested();
         }
 
@@ -192,7 +190,7 @@ namespace VALNEVIK.RedisLogger.Batched
 
             if (logEvent != null)
             {
-                // Events still queued when the logger is disposed are not flushed and are lost.
+                // Events still queued when the logger is disposed are sent before it closes.
                 this._eventQueue.Enqueue(logEvent);
             }
         }

@@ -53,16 +53,20 @@ namespace VALNEVIK.RedisLogger.Tests
             using (var list = new RedisList())
             {
                 var redisLogger = new RedisLogger(RedisList.ConnectionString, list.Key);
-                var batchLogger = new BatchLogger(redisLogger);
+                var batchLogger = new BatchLogger(redisLogger, messageQueueBatchSize: 2, batchPeriodMilliseconds: 200);
                 Assert.True(batchLogger.IsEnabled);
+                var queued = Enumerable.Range(1, 3).Select(i => new TestEvent { Message = "queued " + i }).ToList();
+                queued.ForEach(batchLogger.Log);
 
+                // Events still queued are sent before Dispose returns.
                 batchLogger.Dispose();
+                Assert.Equal(queued.Select(e => e.ToJSON()), list.WaitFor(3, 0));
                 Assert.False(batchLogger.IsEnabled);
                 batchLogger.Log(new TestEvent { Message = "after Dispose" });
                 // The RedisLogger's connection is gone, so it pushes nothing either.
                 redisLogger.Log("after Dispose");
 
-                Assert.Empty(list.WaitFor(1, 500));
+                Assert.Equal(3, list.WaitFor(4, 500).Length);
             }
 
             Assert.False(new BatchLogger(new RedisLogger(RedisList.ConnectionString, " ")).IsEnabled);
