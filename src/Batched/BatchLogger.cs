@@ -18,7 +18,7 @@ namespace VALNEVIK.RedisLogger.Batched
 
     public class BatchLogger : IBatchLogger
     {
-        private readonly int _queueSize;
+        private readonly int _batchSize;
         private readonly int _batchPeriod;
 
         private readonly IRedisLogger _redisLogger;
@@ -51,7 +51,7 @@ namespace VALNEVIK.RedisLogger.Batched
             // Values are stored without range checks; a zero or negative batch size yields an
             // empty batch every iteration, so the queue is never drained.
             _batchPeriod = batchPeriodMilliseconds;
-            _queueSize = messageQueueBatchSize;
+            _batchSize = messageQueueBatchSize;
 
             _redisLogger = redisLogger;
 
@@ -106,7 +106,7 @@ namespace VALNEVIK.RedisLogger.Batched
         {
             // After cancellation the loop goes on until the queue is drained, unless a batch
             // size below one would never drain it.
-            while (!ct.IsCancellationRequested || (!this._eventQueue.IsEmpty && this._queueSize > 0))
+            while (!ct.IsCancellationRequested || (!this._eventQueue.IsEmpty && this._batchSize > 0))
             {
                 // The inner loop polls every batch period while the queue is empty; cancellation
                 // is only noticed between sleeps, so shutdown can lag by up to one batch period.
@@ -125,16 +125,16 @@ namespace VALNEVIK.RedisLogger.Batched
                                         .StartNew(() =>
                                             {
                                                 // Each iteration gather elements for at most one batch.
-                                                var batch = new List<string>(this._queueSize);
+                                                var batch = new List<string>(this._batchSize);
 
                                                 LogEvent logEvent;
                                                 // The count check comes first so that no event is
                                                 // dequeued once the batch is full; an event dequeued
                                                 // and then dropped would be lost.
-                                                while (batch.Count < this._queueSize && _eventQueue.TryDequeue(out logEvent))
+                                                while (batch.Count < this._batchSize && _eventQueue.TryDequeue(out logEvent))
                                                 {
                                                     // Null entries are skipped rather than serialized,
-                                                    // so a batch may hold fewer than the queue size even
+                                                    // so a batch may hold fewer than the batch size even
                                                     // when more events were dequeued.
                                                     if (logEvent != null)
                                                     {
